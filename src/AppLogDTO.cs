@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class AppLogDTO : MonoBehaviour
+{
+    public string id;
+    public int        ProductIdentifier;
+    public string     Name;
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class ValidateLicenseResponse
+{
+    public string ClassName;
+    public string Message;
+}
