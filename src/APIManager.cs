@@ -445,7 +445,7 @@ public class APIManager : MonoBehaviour
         {
             deviceName = SystemInfo.deviceName,
             deviceNickName = nickname,
-            encodedMacAddress = Crypto.EncryptString("YOUR_ENCRYPTION_KEY", DeviceFileManager.instance.MacAddress),
+            encodedMacAddress = Crypto.EncryptString(SecurityInfo.encryptKey, DeviceFileManager.instance.MacAddress),
         };
         UnityWebRequest request = APIRequest(url, "POST", dto);
 
@@ -471,7 +471,7 @@ public class APIManager : MonoBehaviour
 
         Dictionary<string, string> newHeaders = new Dictionary<string, string>()
         {
-            {"encodedMachineName", Crypto.EncryptString("YOUR_ENCRYPTION_KEY", DeviceFileManager.instance.MacAddress)}
+            {"encodedMachineName", Crypto.EncryptString(SecurityInfo.encryptKey, DeviceFileManager.instance.MacAddress)}
         };
 
         UnityWebRequest request = APIRequest(

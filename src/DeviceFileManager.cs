@@ -294,7 +294,7 @@ public class DeviceFileManager : MonoBehaviour
                      .Select(nic => nic.GetPhysicalAddress().ToString()).ToList())
         {
             print(mac);
-            machineRegistryDto.macAddresses.Add(Crypto.EncryptString("ENCRYPTION_KEY_PLACEHOLDER", mac));
+            machineRegistryDto.macAddresses.Add(Crypto.EncryptString(SecurityInfo.encryptKey, mac));
         }
 
         return machineRegistryDto;

@@ -10,6 +10,14 @@ using UnityEngine.Localization.Settings;
 public class UIManager : MonoBehaviour
 {
     public static UIManager instance;
+
+    /// <summary>
+    /// Indexes into views, externalContent and internalContent, in the scene's order.
+    /// </summary>
+    public static class ViewType { public const int External = 0, Internal = 1; }
+    public static class ExternalLauncherContent { public const int Login = 0, Nickname = 1; }
+    public static class InternalLauncherContent { public const int Main = 0, AppPage = 1; }
+
     public ThemeManager theme;
 
     [SerializeField]
