@@ -70,8 +70,10 @@ namespace UnityEngine
             }
         }
 
-        public static IEnumerable<GameObject> Objects() =>
-            behaviours.Select(b => b.gameObject).Where(g => g && g.transform.parent == null).Distinct().SelectMany(g => g.Descendants());
+        static IEnumerable<GameObject> Roots() =>
+            behaviours.Select(b => b.gameObject).Where(g => g).Select(g => { while (g.transform.parent != null) g = g.transform.parent.gameObject; return g; }).Distinct();
+
+        public static IEnumerable<GameObject> Objects() => Roots().SelectMany(g => g.Descendants());
 
         public static GameObject Find(string name) =>
             Objects().Where(g => g.activeInHierarchy).LastOrDefault(g => g.name == name)
@@ -140,7 +142,7 @@ namespace UnityEngine
             var sb = new StringBuilder();
             sb.AppendLine($"== window {UnityEngine.Screen.width}x{UnityEngine.Screen.height} at {User32.x},{User32.y}, " +
                           $"{(User32.Framed ? "framed" : "borderless")}, {(User32.show == User32.SW_MINIMIZE ? "minimised" : User32.show == User32.SW_MAXIMIZE ? "maximised" : "normal")}");
-            foreach (var root in behaviours.Select(b => b.gameObject).Where(g => g && g.transform.parent == null && g.activeInHierarchy).Distinct())
+            foreach (var root in Roots().Where(g => g.activeInHierarchy))
                 Describe(root, 0, sb);
             return sb.ToString();
         }
