@@ -29,7 +29,7 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<Object> destroyQueue = new List<Object>();
         public static int frameCount { get; private set; }
-        public static bool quitting { get; internal set; }
+        public static bool quitting { get; set; }
 
         public static void Frame()
         {
@@ -130,7 +130,9 @@ namespace UnityEngine
             while (!quitting)
             {
                 Frame();
-                if (lines.TryTake(out var line, 5)) Command(line, output);
+                if (lines.TryTake(out var line, 5))
+                    try { Command(line, output); }
+                    catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException) { output.WriteLine(e.Message); }
                 else if (lines.IsCompleted) Application.Quit();
             }
             output.Flush();
