@@ -75,8 +75,11 @@ namespace UnityEngine
 
         public static IEnumerable<GameObject> Objects() => Roots().SelectMany(g => g.Descendants());
 
+        static string PathOf(GameObject g) => g.transform.parent == null ? g.name : PathOf(g.transform.parent.gameObject) + "/" + g.name;
+
+        /// <summary>The first active object whose name, or the end of whose path (Parent/Name), is the given one.</summary>
         public static GameObject Find(string name) =>
-            Objects().Where(g => g.activeInHierarchy).LastOrDefault(g => g.name == name)
+            Objects().Where(g => g.activeInHierarchy).FirstOrDefault(g => g.name == name || PathOf(g).EndsWith("/" + name))
             ?? throw new ArgumentException("no active object named " + name);
 
         /// <summary>One typed command: click, type, key, drag, focus, wait, screen, quit.</summary>
@@ -86,7 +89,7 @@ namespace UnityEngine
             string arg = parts.Length > 1 ? parts[1] : "", rest = parts.Length > 2 ? parts[2] : "";
             switch (parts[0])
             {
-                case "click": Click(Find(arg)); break;
+                case "click": Click(Find(line.Trim().Substring(5).Trim())); break;
                 case "type": Type(Find(arg), rest); break;
                 case "key": Input.down.Add((KeyCode)Enum.Parse(typeof(KeyCode), arg)); Frame(); break;
                 case "drag":
