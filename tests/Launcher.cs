@@ -51,6 +51,16 @@ public sealed class Launcher : IDisposable
         scene = LauncherScene.Load(server.BaseUrl);
     }
 
+    /// <summary>A new start with no saved licence, since the licence server refuses to validate it.</summary>
+    public void RestartPastLicence()
+    {
+        PlayerPrefs.DeleteKey("license");
+        PlayerPrefs.Save();
+        Stop();
+        Start();
+        PastLicence();
+    }
+
     public void Stop()
     {
         UnityEngine.Object.Destroy(scene.root);
