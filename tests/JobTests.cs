@@ -305,4 +305,24 @@ public class JobTests
         Assert.DoesNotContain("Item 2: en-US/BottomBar", l.Screen.Replace("\n      ", "/"));
         Assert.Throws<ArgumentException>(() => Player.Find("Item 2: en-US/BottomBar"));
     }
+
+    [Fact]
+    public void ProfileMenuRepairAndAppColours()
+    {
+        using var l = new Launcher();
+        l.PastLicence();
+        l.Do("click ProfileToggle");
+        Assert.True(l.Find<Animator>("ProfileMenu").GetBool("show"));
+        Assert.Equal("#299E73FF", l.Find<TMP_Text>("ProfileToggle/Label").color.ToString());
+        l.Do("click RepairButton", "wait 0.3");
+        Assert.InRange(l.Find<Slider>("RepairSlider").value, 0.01f, 0.9f);
+        Assert.DoesNotContain("RepairText", l.Screen);
+        l.Do("click RepairCancelButton");
+        Assert.Contains("RepairText", l.Screen);
+        Assert.DoesNotContain("RepairSlider", l.Screen);
+        l.Find<Button>("GeneralApps/AppItem(Clone)").interactable = false;
+        string item = l.Screen.Substring(l.Screen.IndexOf("GeneralApps"));
+        Assert.Contains("AppItem(Clone) | disabled ButtonExtra | image color #FFFFFFFF tint #BFBFBFFF", item);
+        Assert.Contains("Thumbnail | image 200x320 color #FFFFFFFF tint #299E73FF", item);
+    }
 }
