@@ -135,7 +135,8 @@ namespace UnityEngine
                 Frame();
                 if (lines.TryTake(out var line, 5))
                     try { Command(line, output); }
-                    catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException) { output.WriteLine(e.Message); }
+                    catch (ArgumentException e) { output.WriteLine(e.Message); }
+                    catch (Exception e) { Debug.LogError(e.ToString()); }
                 else if (lines.IsCompleted) Application.Quit();
             }
             output.Flush();
