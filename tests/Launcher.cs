@@ -106,5 +106,7 @@ public sealed class Launcher : IDisposable
     {
         Stop();
         server.Stop();
+        Directory.Delete(data, true);
+        Directory.Delete(serverData, true);
     }
 }

@@ -36,7 +36,7 @@ namespace UnityEngine
 {
     public class Animator : MonoBehaviour
     {
-        [SerializeField] private Dictionary<string, bool> bools = new Dictionary<string, bool>();
+        private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
         public void SetBool(string name, bool value) => bools[name] = value;
         public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
         internal override string Describe() => bools.Count == 0 ? null : "anim " + string.Join(",", bools.Select(b => b.Key + "=" + b.Value));
