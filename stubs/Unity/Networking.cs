@@ -55,7 +55,7 @@ namespace UnityEngine.Networking
         public override bool isDone => request.isDone;
     }
 
-    public class UnityWebRequest : IDisposable
+    public class UnityWebRequest
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -76,7 +76,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public Result result { get; private set; }
         public bool isDone { get; private set; }
-        public string error { get; private set; }
         public float downloadProgress => isDone ? 1 : length > 0 ? (float)Interlocked.Read(ref received) / length : 0;
 
         public UnityWebRequest(string url, string method)
@@ -145,21 +144,17 @@ namespace UnityEngine.Networking
                     }
                     finishedCode = (long)response.StatusCode;
                     finishedResult = finishedCode >= 400 ? Result.ProtocolError : Result.Success;
-                    error = finishedCode >= 400 ? "HTTP/1.1 " + finishedCode : null;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 finishedCode = 0;
                 finishedResult = Result.ConnectionError;
-                error = cancel.IsCancellationRequested ? "Request aborted" : e.Message;
             }
             if (output != null) downloadHandler.Close(output);
             finished = true;
         }
 
         public void Abort() => cancel.Cancel();
-
-        public void Dispose() { }
     }
 }
