@@ -287,6 +287,7 @@ public class APIManager : MonoBehaviour
         }
         else
         {
+            _appDtoBeingDownloaded = null;
             OnAppInstallerDownloaded?.Invoke();
         }
     }
@@ -717,6 +718,7 @@ public class APIManager : MonoBehaviour
         if (!IsInsideFolder(DeviceFileManager.instance.AppsFolderPath, filePathToDownload))
         {
             downloadPanel.SetActive(false);
+            _appDtoBeingDownloaded = null;
             OnAppDownloadError?.Invoke();
             yield break;
         }
@@ -738,6 +740,7 @@ public class APIManager : MonoBehaviour
             if (_appDtoBeingDownloaded.installer.installers.Count == 0)
             {
                 print("this installer has no binaries");
+                _appDtoBeingDownloaded = null;
 
                 OnAppInstallerDownloaded?.Invoke();
             }
@@ -750,6 +753,7 @@ public class APIManager : MonoBehaviour
         else if (request.result != UnityWebRequest.Result.InProgress)
         {
             downloadPanel.SetActive(false);
+            _appDtoBeingDownloaded = null;
             OnAppDownloadError?.Invoke();
         }
     }
@@ -766,6 +770,7 @@ public class APIManager : MonoBehaviour
         if (!IsInsideFolder(DeviceFileManager.instance.AppsFolderPath, filePathToDownload))
         {
             downloadPanel.SetActive(false);
+            _appDtoBeingDownloaded = null;
             OnAppDownloadError?.Invoke();
             yield break;
         }
@@ -791,6 +796,7 @@ public class APIManager : MonoBehaviour
         else if (request.result != UnityWebRequest.Result.InProgress)
         {
             downloadPanel.SetActive(false);
+            _appDtoBeingDownloaded = null;
             OnAppDownloadError?.Invoke();
         }
     }

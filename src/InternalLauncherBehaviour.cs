@@ -299,6 +299,8 @@ public class InternalLauncherBehaviour : MonoBehaviour
     private void APIManagerOnAppDownloadError()
     {
         appDownloadErrorPopup.SetActive(true);
+        openAppButton.interactable = true;
+        backButton.interactable = true;
         SetAppButton();
     }
 

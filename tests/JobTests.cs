@@ -64,11 +64,17 @@ public class JobTests
         l.Do("click OpenAppButton");
         l.Until(() => button.GetComponentInChildren<TMP_Text>().text == "Entrar");
         Assert.Equal("1.2.0", File.ReadAllText(Path.Combine(l.Apps, "Atlas", "version.txt")));
+        l.Do("click BackButton", "click GeneralApps/AppItem(Clone)");
+        Assert.True(button.interactable);
         l.Do("click OpenAppButton");
         string args = Path.Combine(l.Apps, "Atlas", "arguments.txt");
         l.Until(() => File.Exists(args));
         Assert.Contains("-userId", File.ReadAllText(args));
         Assert.False(File.Exists(Path.Combine(l.Apps, "AtlasSetup.exe")));
+        l.Do("click BackButton", "click CaseApps/AppItem(Clone)");
+        Assert.True(button.interactable);
+        l.Do("click OpenAppButton");
+        l.Until(() => button.GetComponentInChildren<TMP_Text>().text == "Entrar");
     }
 
     [Fact]
@@ -136,16 +142,20 @@ public class JobTests
         l.PastLicence();
         File.Move(Path.Combine(l.serverData, "files", "AtlasData.bin"), Path.Combine(l.serverData, "AtlasData.bin"));
         l.Do("click GeneralApps/AppItem(Clone)", "click OpenAppButton");
-        Assert.Contains("DownloadErrorPopup", l.Screen);
+        l.Until(() => l.Screen.Contains("DownloadErrorPopup"));
+        var open = l.Find<Button>("OpenAppButton");
+        var back = l.Find<Button>("BackButton");
+        Assert.True(open.interactable && back.interactable);
         File.Move(Path.Combine(l.serverData, "AtlasData.bin"), Path.Combine(l.serverData, "files", "AtlasData.bin"));
-        l.RestartPastLicence();
-        l.Do("click GeneralApps/AppItem(Clone)");
         Player.Click(Player.Find("OpenAppButton"));
         Assert.True(File.Exists(Path.Combine(l.Apps, "AtlasSetup.exe")));
         Player.Click(Player.Find("CancelDownloadButton"));
         l.Do("wait 0.2");
         Assert.Empty(Directory.GetFiles(l.Apps));
         Assert.DoesNotContain("DownloadPanel", l.Screen);
+        Assert.True(open.interactable && back.interactable);
+        l.Do("click OpenAppButton");
+        l.Until(() => open.GetComponentInChildren<TMP_Text>().text == "Entrar");
     }
 
     [Fact]

@@ -48,7 +48,7 @@ public class RuleTests
         Assert.DoesNotContain("LauncherDownloadPanel", l.Screen);
         File.Delete(Path.Combine(l.serverData, "launcher", "LauncherSetup.exe"));
         l.Do("click CheckUpdateButton", "click LauncherUpdatePopup/ConfirmButton");
-        Assert.Contains("LauncherUpdateErrorPopup", l.Screen);
+        l.Until(() => l.Screen.Contains("LauncherUpdateErrorPopup"));
     }
 
     [Fact]

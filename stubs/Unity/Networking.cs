@@ -88,7 +88,7 @@ namespace UnityEngine.Networking
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
 
-        internal static bool InFlight => active.Count > 0;
+        internal static bool InFlight => active.Any(r => !(r.downloadHandler is DownloadHandlerFile));
 
         internal static void Poll()
         {

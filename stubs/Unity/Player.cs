@@ -59,7 +59,8 @@ namespace UnityEngine
             go.transform.SetParent(null);
         }
 
-        /// <summary>Runs frames for the given seconds, then until no web request is in flight.</summary>
+        /// <summary>Runs frames for the given seconds, then until no web request is in flight but file downloads,
+        /// which a person may cancel.</summary>
         public static void Wait(double seconds = 0.05)
         {
             double until = Time.now + seconds, limit = Time.now + 30;
