@@ -32,7 +32,7 @@ public class DeviceFileManager : MonoBehaviour
     public string MacAddress => macAddress;
     public string Uuid => uuid;
     public string HddSerial => hddSerial;
-    public LicenseDTO SavedLicenseDto => _savedLicenseDto;
+    public LicenseDTO SavedLicenseDto { get => _savedLicenseDto; set => _savedLicenseDto = value; }
     public string AppsFolderPath => appsFolderPath;
     public string TokenPath => tokenPath;
 

@@ -269,6 +269,7 @@ public class LicenseManager : MonoBehaviour
     {
         string licenseJson = JsonUtility.ToJson(licenseDto);
         _savedLicenseDto = licenseDto;
+        DeviceFileManager.instance.SavedLicenseDto = licenseDto;
 
         PlayerPrefs.SetString("license", licenseJson);
         PlayerPrefs.Save();
@@ -277,6 +278,7 @@ public class LicenseManager : MonoBehaviour
     public void DeleteLicense()
     {
         _savedLicenseDto = null;
+        DeviceFileManager.instance.SavedLicenseDto = null;
         PlayerPrefs.DeleteKey("license");
         PlayerPrefs.Save();
     }

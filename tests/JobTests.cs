@@ -101,10 +101,12 @@ public class JobTests
         PlayerPrefs.Save();
         l.Stop();
         l.Start();
-        l.SignIn();
+        l.SignIn("joao@example.com");
         Assert.Contains("LoginErrorMessage | 'Não foi possível validar a licença deste dispositivo.'", l.Screen);
         Assert.False(PlayerPrefs.HasKey("license"));
         Assert.Contains("POST /api/licenses/validate/m-1/lic-1", l.server.Requests);
+        l.SignIn();
+        Assert.Contains("NicknamePage", l.Screen);
     }
 
     [Fact]
