@@ -993,6 +993,7 @@ public class APIManager : MonoBehaviour
                 UIManager.instance.GoToExternalContent((int)ExternalPages.LOGIN);
 
                 SessionManager.instance.ResetSession();
+                OnLoading?.Invoke(false);
 
                 return true;
             }
@@ -1004,6 +1005,7 @@ public class APIManager : MonoBehaviour
         UIManager.instance.GoToExternalContent((int)ExternalPages.LOGIN);
 
         SessionManager.instance.ResetSession();
+        OnLoading?.Invoke(false);
 
         return true;
     }

@@ -306,6 +306,7 @@ public class LicenseManager : MonoBehaviour
                     loginErrorText.text = UIManager.GetLocalizedString("LICENSE_VALIDATION_ERROR");
                     licenseValidationError = false;
                     UIManager.instance.GoToExternalContent((int)ExternalLauncherViews.Splash);
+                    SessionManager.instance.ResetSession();
                 }
                 else if (json.Contains("ERROR_FIELD_VALIDATION"))
                 {
@@ -319,6 +320,7 @@ public class LicenseManager : MonoBehaviour
                         : UIManager.GetLocalizedString("ERROR_SAME_MACHINE_NAME_LICENSE");
 
                     UIManager.instance.GoToExternalContent((int)ExternalLauncherViews.Splash);
+                    SessionManager.instance.ResetSession();
                 }
 
                 UIManager.instance.Loading(false);
@@ -332,6 +334,7 @@ public class LicenseManager : MonoBehaviour
                 loginErrorText.text = UIManager.GetLocalizedString("LICENSE_VALIDATION_ERROR");
                 licenseValidationError = false;
                 UIManager.instance.GoToExternalContent((int)ExternalLauncherViews.Splash);
+                SessionManager.instance.ResetSession();
             }
             else if (json.Contains("ERROR_FIELD_VALIDATION"))
             {
@@ -345,6 +348,7 @@ public class LicenseManager : MonoBehaviour
                     : UIManager.GetLocalizedString("ERROR_SAME_MACHINE_NAME_LICENSE");
 
                 UIManager.instance.GoToExternalContent((int)ExternalLauncherViews.Splash);
+                SessionManager.instance.ResetSession();
             }
 
             UIManager.instance.Loading(false);

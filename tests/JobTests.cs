@@ -208,10 +208,17 @@ public class JobTests
         l.Do("wait 1.2", "click LanguageDropdown", "click Item 1: es-ES");
         Assert.Contains("POST /auth/refresh", l.server.Requests);
         Assert.NotEqual(first, APIManager.instance.Token.idToken);
-        APIManager.instance.ChangeToken(new TokenDTO { idToken = "unknown", refreshToken = "unknown", expiresAt = "2000-01-01T00:00:00Z" });
-        l.Do("click LanguageDropdown", "click Item 2: en-US");
-        Assert.Contains("LoginPage", l.Screen);
-        Assert.Null(SessionManager.instance.CurrentUserDto);
+        foreach (var (expiresAt, language) in new[] { ("2999-01-01T00:00:00Z", "Item 2: en-US"), ("2000-01-01T00:00:00Z", "Item 0: pt-BR") })
+        {
+            l.RestartPastLicence();
+            APIManager.instance.ChangeToken(new TokenDTO { idToken = "unknown", refreshToken = "unknown", expiresAt = expiresAt });
+            l.Do("click LanguageDropdown", "click " + language);
+            string screen = l.Screen;
+            Assert.Contains("LoginPage", screen);
+            Assert.DoesNotContain("LoadingView", screen);
+            Assert.Contains("TitleBarButtons", screen);
+            Assert.Null(SessionManager.instance.CurrentUserDto);
+        }
     }
 
     [Fact]
@@ -267,6 +274,12 @@ public class JobTests
     public void Language()
     {
         using var l = new Launcher();
+        l.SignIn();
+        l.Do("type NicknameField lab-1", "click RegisterButton", "click LanguageDropdown", "click Item 1: es-ES");
+        string login = l.Screen;
+        Assert.Contains("Label | 'es-ES'", login);
+        Assert.DoesNotContain("LoadingView", login);
+        Assert.Contains("TitleBarButtons", login);
         l.PastLicence();
         l.Do("click LanguageDropdown", "click Item 2: en-US");
         string screen = l.Screen;
