@@ -127,7 +127,7 @@ public class AppWindow : MonoBehaviour, IDragHandler
             // offset built up since the first drag.
             _deltaValue += data.delta;
             if(data.dragging)
-                BorderlessWindow.MoveWindowPos(_deltaValue, defaultWindowSize.x, defaultWindowSize.y); // To drag the window to desired position by the app title bar
+                BorderlessWindow.MoveWindowPos(_deltaValue, defaultWindowSize.x - borderSize.x, defaultWindowSize.y - borderSize.y); // To drag the window to desired position by the app title bar
         }
     }
 }

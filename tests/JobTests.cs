@@ -114,9 +114,16 @@ public class JobTests
     {
         using var l = new Launcher();
         l.SignIn();
+        var contour = l.Find<Image>("NicknameField/Contour");
         l.Do("type NicknameField a");
         Assert.Contains("NicknameError | 'O apelido deve ter pelo menos 2 caracteres.'", l.Screen);
         Assert.False(l.Find<Button>("RegisterButton").interactable);
+        Assert.True(contour.enabled);
+        Assert.Equal("#D93333FF", contour.color.ToString());
+        l.Do("type NicknameField lab-1");
+        Assert.Equal("#299E73FF", contour.color.ToString());
+        l.Do("type NicknameField ");
+        Assert.Equal("#D93333FF", contour.color.ToString());
         l.Do("type NicknameField lab-1", "click RegisterButton");
         Assert.Contains("LoginErrorMessage | 'O limite de licenças da instituição foi atingido.'", l.Screen);
         Assert.Contains("POST /api/licenses/activate", l.server.Requests);
@@ -296,15 +303,16 @@ public class JobTests
     public void Window()
     {
         using var l = new Launcher();
+        l.Do("click FramedButton");
+        Assert.Contains("window 1280x720 at 0,0, framed", l.Screen);
+        l.Do("click BorderlessButton");
         l.PastLicence();
         l.Do("click MaximizeButton");
         Assert.Contains("window 1920x1080 at 0,0, borderless, maximised", l.Screen);
         Assert.Equal(7, l.Find<GridLayoutGroup>("GeneralApps").constraintCount);
         l.Do("click RestoreButton", "drag TitleBar 10 -5", "drag TitleBar 10 -5");
-        Assert.Contains("at 20,10, borderless, normal", l.Screen);
+        Assert.Contains("window 1280x720 at 20,10, borderless, normal", l.Screen);
         Assert.Equal(4, l.Find<GridLayoutGroup>("GeneralApps").constraintCount);
-        l.Do("click FramedButton");
-        Assert.Contains("window 1280x720 at 0,0, framed", l.Screen);
         l.Do("click MinimizeButton");
         Assert.Contains("minimised", l.Screen);
         l.Do("click TitleBarButtons/CloseButton");

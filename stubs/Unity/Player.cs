@@ -33,6 +33,7 @@ namespace UnityEngine
 
         public static void Frame()
         {
+            UnityEngine.Screen.Follow();
             Networking.UnityWebRequest.Poll();
             foreach (var b in behaviours.ToList())
                 if (b.isActiveAndEnabled && !b.started) { b.started = true; b.Call("Start"); }
@@ -180,8 +181,15 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width => User32.show == User32.SW_MAXIMIZE ? User32.monitorWidth : User32.width - (User32.Framed ? User32.frameWidth : 0);
-        public static int height => User32.show == User32.SW_MAXIMIZE ? User32.monitorHeight : User32.height - (User32.Framed ? User32.frameHeight : 0);
+        public static int width { get; private set; } = 1280;
+        public static int height { get; private set; } = 720;
+
+        /// <summary>The player's resolution follows the window at the start of each frame, not at once.</summary>
+        internal static void Follow()
+        {
+            width = User32.show == User32.SW_MAXIMIZE ? User32.monitorWidth : User32.width - (User32.Framed ? User32.frameWidth : 0);
+            height = User32.show == User32.SW_MAXIMIZE ? User32.monitorHeight : User32.height - (User32.Framed ? User32.frameHeight : 0);
+        }
 
         public static void SetResolution(int width, int height, FullScreenMode mode, int refreshRate)
         {
