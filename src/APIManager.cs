@@ -65,6 +65,7 @@ public class APIManager : MonoBehaviour
     [SerializeField] private Slider downloadProgressSlider;
     [SerializeField] private TMP_Text downloadProgressText;
     [SerializeField] private TMP_Text downloadText;
+    private string downloadLabel;
     private AppDTO _appDtoBeingDownloaded;
     private List<Coroutine> appDownloadRoutines = new List<Coroutine>();
     private List<UnityWebRequest> downloadRequests = new List<UnityWebRequest>();
@@ -83,6 +84,7 @@ public class APIManager : MonoBehaviour
     [SerializeField] private TMP_Text launcherDownloadProgressText;
     Coroutine launcherProgressRoutine;
     Coroutine launcherDownloadRoutine;
+    UnityWebRequest launcherDownloadRequest;
 
     public bool IsTest { get => isTest; }
     public bool IsDev { get => isDev; }
@@ -127,6 +129,7 @@ public class APIManager : MonoBehaviour
     private void Start() 
     {
         downloadPanel.SetActive(false);
+        downloadLabel = downloadText.text;
 
         launcherDownloadPanel.SetActive(false);
     }
@@ -263,6 +266,7 @@ public class APIManager : MonoBehaviour
         {
             StopCoroutine(launcherDownloadRoutine);
             launcherDownloadRoutine = null;
+            launcherDownloadRequest.Abort();
         }
 
         launcherDownloadPanel.SetActive(false);
@@ -270,7 +274,7 @@ public class APIManager : MonoBehaviour
 
     void DownloadAppInstallerBinaries(List<AppBinaryDTO> appBinaries)
     {
-        _appBinaries = appBinaries;
+        _appBinaries = new List<AppBinaryDTO>(appBinaries);
 
         print("first binary: " + _appBinaries[0].name + "." + _appBinaries[0].extension);
 
@@ -402,9 +406,9 @@ public class APIManager : MonoBehaviour
 
         RefreshTokenDTO dto = new RefreshTokenDTO();
 
-        print($"Session manager is null: {SessionManager.instance}" == null);
-        print($"Current user is null: {SessionManager.instance.CurrentUserDto}" == null);
-        print($"Current user id is null: {SessionManager.instance.CurrentUserDto.id}" == null);
+        print($"Session manager is null: {SessionManager.instance == null}");
+        print($"Current user is null: {SessionManager.instance.CurrentUserDto == null}");
+        print($"Current user id is null: {SessionManager.instance.CurrentUserDto.id == null}");
 
 
         dto.userId = SessionManager.instance.CurrentUserDto.id;
@@ -708,7 +712,7 @@ public class APIManager : MonoBehaviour
     private IEnumerator AppInstallerDownloadRoutine()
     {
         downloadPanel.SetActive(true);
-        downloadText.text = downloadText.text + ' ' + SessionManager.instance.CurrentAppDto.name;
+        downloadText.text = downloadLabel + ' ' + SessionManager.instance.CurrentAppDto.name;
 
         print($"will download from url: {_appDtoBeingDownloaded.installer.url}");
 
@@ -880,6 +884,7 @@ public class APIManager : MonoBehaviour
     IEnumerator LauncherSetupDownload()
     {
         UnityWebRequest request = UnityWebRequest.Get(launcherDownloadUrl);
+        launcherDownloadRequest = request;
 
         string filePathToDownload = Path.Combine(DeviceFileManager.instance.AppsFolderPath, "launchersetup.exe");
 

@@ -38,6 +38,7 @@ public class AppWindow : MonoBehaviour, IDragHandler
 
     private void Awake()
     {
+        InitializeWindow();
         maximizeButton.SetActive(true);
         restoreButton.SetActive(false);
         titleBarButtons.SetActive(true);

@@ -172,11 +172,11 @@ public class DeviceFileManager : MonoBehaviour
         {
             if (hasArguments)
             {
-                Process.Start(filePath, "--args " + arguments);
+                Process.Start(filePath, "--args " + arguments)?.Dispose();
             }
             else
             {
-                Process.Start(filePath);
+                Process.Start(filePath)?.Dispose();
             }
         }
         catch (Exception e)
@@ -248,7 +248,16 @@ public class DeviceFileManager : MonoBehaviour
         proc.StartInfo.FileName = appFilePath;
         proc.StartInfo.UseShellExecute = true;
         proc.StartInfo.Verb = "runas";
-        proc.Start();
+        try
+        {
+            proc.Start();
+        }
+        catch (Exception e)
+        {
+            Debug.Log(e.ToString());
+            OnAppInstalled();
+            return;
+        }
 
         StartCoroutine(WaitForFinishedInstall(proc));
     }
@@ -260,6 +269,7 @@ public class DeviceFileManager : MonoBehaviour
             yield return null;
         }
         
+        _proc.Dispose();
         OnAppInstalled();
     }
 

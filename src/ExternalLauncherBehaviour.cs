@@ -63,7 +63,7 @@ public class ExternalLauncherBehaviour : MonoBehaviour
 	    if (PlayerPrefs.HasKey("email") && PlayerPrefs.HasKey("pwd"))
 	    {
 		    emailField.text = PlayerPrefs.GetString("email");
-		    passwordField.text = PlayerPrefs.GetString("pwd");
+		    passwordField.text = Crypto.DecryptString(SecurityInfo.encryptKey, PlayerPrefs.GetString("pwd"));
 		    emailField.GetComponent<Animator>().SetBool("select",true);
 		    passwordField.GetComponent<Animator>().SetBool("select",true);
 		    keepConnToggle.isOn = true;
@@ -82,7 +82,7 @@ public class ExternalLauncherBehaviour : MonoBehaviour
 	    if (keepConnToggle.isOn)
 	    {
 		    PlayerPrefs.SetString("email", tempEmail);
-		    PlayerPrefs.SetString("pwd",tempPwd);
+		    PlayerPrefs.SetString("pwd",Crypto.EncryptString(SecurityInfo.encryptKey, tempPwd));
 		    PlayerPrefs.Save();
 	    }
 	    else

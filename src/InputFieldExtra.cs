@@ -31,7 +31,7 @@ public class InputFieldExtra : MonoBehaviour
     {
         if (useAnim)
         {
-            if (string.IsNullOrWhiteSpace(field.textComponent.text))
+            if (string.IsNullOrWhiteSpace(field.text))
             {
                 anim.SetBool("select", false);
             } 

@@ -102,6 +102,8 @@ public class InternalLauncherBehaviour : MonoBehaviour
         APIManager.OnAppDownloadError -= APIManagerOnAppDownloadError;
         DeviceFileManager.OnAppInstalled -= AppManager_OnAppInstalled;
         APIManager.OnCCDataDownloaded -= APIManager_OnCCDataDownloaded;
+        profileToggle.onValueChanged.RemoveListener(ToggleProfileMenu);
+        logoutButton.onClick.RemoveAllListeners();
     }
 
     public void SetWelcomeText()
@@ -193,7 +195,7 @@ public class InternalLauncherBehaviour : MonoBehaviour
     }
     private string GetCurrentLocalization()
     {
-        string language = "en-US";
+        string language = "English";
         string appLanguage = LocalizationSettings.SelectedLocale.Identifier.Code;
         switch (appLanguage)
         {
@@ -733,7 +735,7 @@ public class InternalLauncherBehaviour : MonoBehaviour
         }
         else
         {
-            if (!string.IsNullOrWhiteSpace(currentAppDto.installDataUrl))
+            if (currentAppDto.appType == 2 && !string.IsNullOrWhiteSpace(currentAppDto.installDataUrl))
             {
                 updatingCC = false;
                 System.IO.File.WriteAllText(localDataVersionFilePath, currentAppDto.dataVersion);

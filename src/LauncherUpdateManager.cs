@@ -43,6 +43,7 @@ public class LauncherUpdateManager : MonoBehaviour
         APIManager.OnGotLauncherVersion -= APIManager_OnGotLauncherVersion;
         APIManager.OnGotNewLauncherInstallation -= APIManager_OnGotNewLauncherInstallation;
         APIManager.OnLauncherUpdateError -= APIManager_OnLauncherUpdateError;
+        checkUpdateButton.onClick.RemoveListener(CheckLauncherVersion);
     }
 
     public void UpdateLauncher()

@@ -53,6 +53,7 @@ public class RepairButtonHandler : MonoBehaviour
 
     public void CancelRepairing()
     {
+        StopAllCoroutines();
         repairSlider.value = 0;
         ResetButton();
     }

@@ -34,6 +34,7 @@ public class JobTests
         l.Do("type EmailField ana@example.com", "click KeepConnectedToggle", "click LoginButton");
         Assert.Equal("u-ana", SessionManager.instance.CurrentUserDto.id);
         Assert.Contains("NicknamePage", l.Screen);
+        Assert.NotEqual("secret", PlayerPrefs.GetString("pwd"));
         l.Stop();
         l.Start();
         Assert.Equal("ana@example.com", l.Find<TMP_InputField>("EmailField").text);
@@ -71,6 +72,10 @@ public class JobTests
         l.Until(() => File.Exists(args));
         Assert.Contains("-userId", File.ReadAllText(args));
         Assert.False(File.Exists(Path.Combine(l.Apps, "AtlasSetup.exe")));
+        File.WriteAllText(Path.Combine(l.Apps, "Atlas", "version.txt"), "1.0.0");
+        l.Do("click BackButton", "click GeneralApps/AppItem(Clone)", "click OpenAppButton");
+        l.Until(() => button.GetComponentInChildren<TMP_Text>().text == "Entrar");
+        Assert.Equal(2, l.server.Requests.Count(r => r == "GET /files/AtlasData.bin"));
         l.Do("click BackButton", "click CaseApps/AppItem(Clone)");
         Assert.True(button.interactable);
         l.Do("click OpenAppButton");
@@ -348,9 +353,11 @@ public class JobTests
         Assert.True(l.Find<Animator>("ProfileMenu").GetBool("show"));
         Assert.Equal("#299E73FF", l.Find<TMP_Text>("ProfileToggle/Label").color.ToString());
         l.Do("click RepairButton", "wait 0.3");
-        Assert.InRange(l.Find<Slider>("RepairSlider").value, 0.01f, 0.9f);
+        var slider = l.Find<Slider>("RepairSlider");
+        Assert.InRange(slider.value, 0.01f, 0.9f);
         Assert.DoesNotContain("RepairText", l.Screen);
-        l.Do("click RepairCancelButton");
+        l.Do("click RepairCancelButton", "wait 0.3");
+        Assert.Equal(0, slider.value);
         Assert.Contains("RepairText", l.Screen);
         Assert.DoesNotContain("RepairSlider", l.Screen);
         l.Find<Button>("GeneralApps/AppItem(Clone)").interactable = false;

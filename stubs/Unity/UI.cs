@@ -19,6 +19,7 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
+        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var c in calls.ToList()) c(); }
     }
@@ -27,6 +28,7 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T>> calls = new List<UnityAction<T>>();
         public void AddListener(UnityAction<T> call) => calls.Add(call);
+        public void RemoveListener(UnityAction<T> call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T arg) { foreach (var c in calls.ToList()) c(arg); }
     }
