@@ -400,7 +400,7 @@ public class LicenseManager : MonoBehaviour
         ((Component)freeLicenseButton).gameObject.SetActive((user.role == (int)UserRole.representanteComercial || user.role == (int)UserRole.profissional) && PlayerPrefs.HasKey("license")); 
         
         ResetUpdateNicknameField();
-        UIManager.instance.GoToView(1);
+        UIManager.instance.GoToView(UIManager.ViewType.Internal);
     }
 
     private void APIManager_OnLicenseFreed(string json)

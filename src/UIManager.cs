@@ -102,14 +102,14 @@ public class UIManager : MonoBehaviour
             ChangeLocale(PlayerPrefs.GetInt("language"));
         }
         
-        GoToExternalContent(0);
-        GoToInternalContent(0);
+        GoToExternalContent(ExternalLauncherContent.Login);
+        GoToInternalContent(InternalLauncherContent.Main);
     }
 
     private void OnEnable()
     {
         loadingView.SetActive(false);
-        GoToView(0);
+        GoToView(ViewType.External);
 
         APIManager.OnLoading += Loading;
     }
@@ -198,7 +198,7 @@ public class UIManager : MonoBehaviour
             externalContent[v].SetActive(v == currentExternalIndex);
         }
         
-        if (index == 0) externalLauncher.ResetExternalLauncherFields();
+        if (index == ExternalLauncherContent.Login) externalLauncher.ResetExternalLauncherFields();
         
         if (EventSystem.current.currentSelectedGameObject != null)
         {
