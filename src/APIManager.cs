@@ -14,7 +14,7 @@ public class APIManager : MonoBehaviour
     //Singleton
     public static APIManager instance;
     //Delegates
-    public delegate void ApiEventUpdate(string json, bool isActive);
+    public delegate void ApiEventUpdate(string version, bool isActive);
     public delegate void ApiEvents(string json);
     public delegate void ApiFilesEvents(byte[] data);
     public delegate void RequestEvents(bool state);

@@ -94,8 +94,8 @@ public class ExternalLauncherBehaviour : MonoBehaviour
 	    tempEmail = string.Empty;
 	    tempPwd = string.Empty;
 
-	    UserDTO json2UserDto = JsonConvert.DeserializeObject<UserDTO>(json);
-	    SessionManager.instance.SetCurrentUser(json2UserDto);
+	    UserDTO userDto = JsonConvert.DeserializeObject<UserDTO>(json);
+	    SessionManager.instance.SetCurrentUser(userDto);
     }
 
     private void SessionManager_OnSetUser()

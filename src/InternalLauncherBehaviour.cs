@@ -70,7 +70,7 @@ public class InternalLauncherBehaviour : MonoBehaviour
         SessionManager.OnSetApp += SessionManager_OnSetApp;
         APIManager.OnPictureDownloaded += APIManager_OnPictureDownloaded;
         APIManager.OnAppDownloadError += APIManagerOnAppDownloadError;
-        DeviceFileManager.OnAppInstalled += AppManager_OnAppInstalled;
+        DeviceFileManager.OnAppInstalled += DeviceFileManager_OnAppInstalled;
         APIManager.OnCCDataDownloaded += APIManager_OnCCDataDownloaded;
         profileToggle.onValueChanged.AddListener(ToggleProfileMenu);
         
@@ -100,7 +100,7 @@ public class InternalLauncherBehaviour : MonoBehaviour
         SessionManager.OnSetApp -= SessionManager_OnSetApp;
         APIManager.OnPictureDownloaded -= APIManager_OnPictureDownloaded;
         APIManager.OnAppDownloadError -= APIManagerOnAppDownloadError;
-        DeviceFileManager.OnAppInstalled -= AppManager_OnAppInstalled;
+        DeviceFileManager.OnAppInstalled -= DeviceFileManager_OnAppInstalled;
         APIManager.OnCCDataDownloaded -= APIManager_OnCCDataDownloaded;
         profileToggle.onValueChanged.RemoveListener(ToggleProfileMenu);
         logoutButton.onClick.RemoveAllListeners();
@@ -108,10 +108,10 @@ public class InternalLauncherBehaviour : MonoBehaviour
 
     public void SetWelcomeText()
     {
-        Dictionary<string, string> tempValueHolder = new Dictionary<string, string>();
+        Dictionary<string, string> nameArgument = new Dictionary<string, string>();
         UserDTO userDto = SessionManager.instance.CurrentUserDto;
-        tempValueHolder.Add("name", userDto.firstName + " " + userDto.lastName);
-        Dictionary<string, string>[] arguments = new[] { tempValueHolder };
+        nameArgument.Add("name", userDto.firstName + " " + userDto.lastName);
+        Dictionary<string, string>[] arguments = new[] { nameArgument };
         welcomeText.text = UIManager.GetLocalizedString("welcome", arguments);
     }
     
@@ -306,7 +306,7 @@ public class InternalLauncherBehaviour : MonoBehaviour
         SetAppButton();
     }
 
-    private void AppManager_OnAppInstalled()
+    private void DeviceFileManager_OnAppInstalled()
     {
         print("app instalado 01");
         StartCoroutine(CheckAppInstallation());
@@ -622,18 +622,18 @@ public class InternalLauncherBehaviour : MonoBehaviour
                 }
 
                 localDataVersionFilePath = System.IO.Path.Combine(localDataVersionFilePath, "version.txt");
-                Version cloudDataVersionV;
+                Version localDataVersion;
                 if (System.IO.File.Exists(localDataVersionFilePath))
                 {
-                    cloudDataVersionV = Version.Parse(System.IO.File.ReadAllText(localDataVersionFilePath));
+                    localDataVersion = Version.Parse(System.IO.File.ReadAllText(localDataVersionFilePath));
                 }
                 else
                 {
-                    cloudDataVersionV = Version.Parse(currentAppDto.dataVersion);
+                    localDataVersion = Version.Parse(currentAppDto.dataVersion);
                     hasDataUpdate = true;
                 }
 
-                if (Version.Parse(cloudDataVersion) > cloudDataVersionV)
+                if (Version.Parse(cloudDataVersion) > localDataVersion)
                 {
                     hasDataUpdate = true;
                 }    

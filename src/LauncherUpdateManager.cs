@@ -64,11 +64,11 @@ public class LauncherUpdateManager : MonoBehaviour
 
     #region API Events
 
-    private void APIManager_OnGotLauncherVersion(string json, bool isActivePanel = true)
+    private void APIManager_OnGotLauncherVersion(string version, bool isActivePanel = true)
     {
-        print(json);
+        print(version);
         string[] currentAppVersion = Application.version.Split('.');
-        string[] newAppVersion = json.Split('.');
+        string[] newAppVersion = version.Split('.');
 
         bool hasNewAppVersion = false;
 

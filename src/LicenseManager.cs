@@ -41,7 +41,7 @@ public class LicenseManager : MonoBehaviour
     
     private InputFieldExtra nicknameUpdateInputExtra;
 
-    private string tempNickname2;
+    private string tempUpdatedNickname;
     
     [SerializeField] private Button freeLicenseButton;
     [SerializeField] private GameObject freeLicensePopup;
@@ -228,8 +228,8 @@ public class LicenseManager : MonoBehaviour
         cancelNicknameBtn.SetActive(false);
         nicknameUpdateField.interactable = false;
         nicknameUpdateInputExtra.ResetContour();
-        tempNickname2 = PlayerPrefs.GetString("device_nickname");
-        nicknameUpdateField.text = tempNickname2;
+        tempUpdatedNickname = PlayerPrefs.GetString("device_nickname");
+        nicknameUpdateField.text = tempUpdatedNickname;
     }
 
     public void ChangeDeviceNickname()
@@ -247,7 +247,7 @@ public class LicenseManager : MonoBehaviour
             {
                 nicknameUpdateInputExtra.ResetContour();
                 nicknameUpdateErrorMessage.text = string.Empty;
-                tempNickname2 = nickname;
+                tempUpdatedNickname = nickname;
                 APIManager.instance.UpdateDeviceNickname(nicknameUpdateField.text);
             }
         }
@@ -424,7 +424,7 @@ public class LicenseManager : MonoBehaviour
 
     private void APIManager_OnNicknameUpdated()
     {
-        PlayerPrefs.SetString("device_nickname", tempNickname2);
+        PlayerPrefs.SetString("device_nickname", tempUpdatedNickname);
         PlayerPrefs.Save();
         ResetUpdateNicknameField();
         nicknameUpdateInputExtra.ResetContour();
