@@ -963,8 +963,7 @@ public class APIManager : MonoBehaviour
         {
             request.SetRequestHeader("Content-Type", "application/json");
 
-            string data = stringBody;
-            request.uploadHandler = new UploadHandlerRaw(string.IsNullOrWhiteSpace(data) ? null : Encoding.UTF8.GetBytes(data));
+            request.uploadHandler = new UploadHandlerRaw(string.IsNullOrWhiteSpace(stringBody) ? null : Encoding.UTF8.GetBytes(stringBody));
         }
         else if (body != null)
         {

@@ -101,8 +101,7 @@ public class AppStorage : MonoBehaviour
             tex.wrapMode = TextureWrapMode.Clamp;
             
             tex.Apply();
-            Sprite newSprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
-            appDto.thumbSprite = newSprite;
+            appDto.thumbSprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
 
             appThumbnail.sprite = appDto.thumbSprite;
             appThumbnail.preserveAspect = true;

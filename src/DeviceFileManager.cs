@@ -217,9 +217,7 @@ public class DeviceFileManager : MonoBehaviour
                     .Where(s => !string.IsNullOrEmpty(s))
                     .ToList();
                 
-                string finalResult = string.Join(", ", trimmedLines);
-
-                return finalResult;
+                return string.Join(", ", trimmedLines);
             }
         }
         catch (Exception ex)

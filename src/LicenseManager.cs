@@ -397,7 +397,7 @@ public class LicenseManager : MonoBehaviour
     {
         UserDTO user = SessionManager.instance.CurrentUserDto;
 
-        ((Component)freeLicenseButton).gameObject.SetActive((user.role == (int)UserRole.representanteComercial || user.role == (int)UserRole.profissional) && PlayerPrefs.HasKey("license")); 
+        freeLicenseButton.gameObject.SetActive((user.role == (int)UserRole.representanteComercial || user.role == (int)UserRole.profissional) && PlayerPrefs.HasKey("license")); 
         
         ResetUpdateNicknameField();
         UIManager.instance.GoToView(UIManager.ViewType.Internal);
